@@ -25,6 +25,7 @@ namespace AutoMate.Interpreter.Runtime
     using AutoMate.Licensing;
     using AutoMate.Logging;
     using AutoMate.Interpreter.API;
+    using AutoMate.Interpreter.EventArguments;
     using AutoMate.Interpreter.Logging;
     using AutoMate.Resources.Interpreter;
 
@@ -727,7 +728,7 @@ namespace AutoMate.Interpreter.Runtime
 
         private void _VariableEngine_OnArrayCreated(object sender, ArrayCreatedArgs args)
         {
-            _RootInterpreter.RaiseArrayCreated(args.VariableProperties, args.Dims);
+            _RootInterpreter.RaiseArrayCreated(args.VariableProperties, args.Bounds);
         }
 
         private void _VariableEngine_OnAssemblyObjectCreated(object sender, AssemblyObjectCreatedArgs args)

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using AutoMate.Actions.Core;
+using AutoMate.Constructs.v11.Licensing;
+using AutoMate.Interpreter.API;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AutoMate.Interpreter.Tests
+{
+    /// <summary>A data folder of its own (AUTOMATE_DATA) for each test, and task files written into it.</summary>
+    public abstract class TaskTestBase : IDisposable
+    {
+        protected readonly string Data;
+        protected readonly List<string> Output = new List<string>();
+
+        protected TaskTestBase()
+        {
+            Data = Path.Combine(Path.GetTempPath(), "amtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Data);
+            Environment.SetEnvironmentVariable("AUTOMATE_DATA", Data);
+        }
+
+        public virtual void Dispose()
+        {
+            Utilities.v11.InfoManager.IsBPA = false;
+            try { Directory.Delete(Data, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>A key with the core actions' licence, as a host hands it in.</summary>
+        protected static LicenseKeyInfo CoreKey => new LicenseKeyInfo(CoreLicense.Id, TestActions.LicenseId);
+
+        protected string WriteTask(string name, string functions, string declarations = "")
+        {
+            string path = Path.Combine(Data, name + ".aml");
+            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><TASK NAME=\"" + name + "\">" + declarations + functions + "</TASK>");
+            return path;
+        }
+
+        protected static string Main(string steps) => "<FUNCTION NAME=\"Main\">" + steps + "</FUNCTION>";
+
+        /// <summary>Loads the task on the threaded interpreter, hands in the licence and runs it to its end.</summary>
+        protected AutoMateInterpreterThreaded Run(string path, LicenseKeyInfo license = null, Action<AutoMateInterpreterThreaded> beforeStart = null)
+        {
+            var interpreter = new AutoMateInterpreterThreaded(null, false) { License = license ?? CoreKey };
+            interpreter.OnWriteToOutputLog += (s, e) => Output.Add(e.Text);
+            interpreter.InitializeWithFile(path);
+            beforeStart?.Invoke(interpreter);
+            interpreter.StartTask();
+            interpreter.WaitForHasCompleted();
+            Shutdowns.Add(interpreter);
+            return interpreter;
+        }
+
+        protected readonly List<AutoMateInterpreterThreaded> Shutdowns = new List<AutoMateInterpreterThreaded>();
+    }
+}
