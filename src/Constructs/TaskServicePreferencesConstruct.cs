@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using System.Xml.Serialization;
 using AutoMate.Utilities.v11;
 
@@ -50,7 +51,8 @@ namespace AutoMate.Constructs.v11
 
         public object DeserializeFromXml(string xml)
         {
-            using (var reader = new StringReader(xml))
+            // Encrypted values start with \u0001, which XML carries as a character reference.
+            using (var reader = XmlReader.Create(new StringReader(xml), new XmlReaderSettings { CheckCharacters = false }))
                 return new XmlSerializer(typeof(TaskServicePreferencesConstruct)).Deserialize(reader);
         }
     }

@@ -19,7 +19,8 @@ namespace AutoMate.Logging
 
     /// <summary>
     /// Forwards entries to one target. A target with CacheMetric = Time gets its entries in
-    /// batches: on Flush, on Shutdown, or when the oldest buffered entry is CacheInterval old.
+    /// batches: on Flush, on Shutdown, or when the oldest buffered entry is CacheInterval old;
+    /// Write throws when the target fails.
     /// </summary>
     public class LoggingEngine
     {
@@ -50,11 +51,29 @@ namespace AutoMate.Logging
                     _OldestBuffered = DateTime.UtcNow;
                 _Buffer.Add(entry);
                 if (DateTime.UtcNow - _OldestBuffered >= CacheInterval)
-                    Flush();
+                    WriteBuffer();
             }
         }
 
+        /// <summary>Writes the buffered entries; a target that fails here is reported to Trace.</summary>
         public void Flush()
+        {
+            try
+            {
+                WriteBuffer();
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(LogTargetType + " could not write its entries: " + ex.Message);
+            }
+        }
+
+        public void Shutdown()
+        {
+            Flush();
+        }
+
+        private void WriteBuffer()
         {
             lock (_Lock)
             {
@@ -64,11 +83,6 @@ namespace AutoMate.Logging
                 _Buffer.Clear();
                 _Target.Write(entries);
             }
-        }
-
-        public void Shutdown()
-        {
-            Flush();
         }
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using AutoMate.ActionPlugin;
 using AutoMate.Actions.Core;
+using AutoMate.Plugins;
 using AutoMate.Constructs.v11.Licensing;
 using AutoMate.Interpreter.API;
 using Xunit;
@@ -25,6 +27,8 @@ namespace AutoMate.Interpreter.Tests
 
         public virtual void Dispose()
         {
+            foreach (var interpreter in Shutdowns)
+                interpreter.Shutdown();
             Utilities.v11.InfoManager.IsBPA = false;
             try { Directory.Delete(Data, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
@@ -46,6 +50,7 @@ namespace AutoMate.Interpreter.Tests
         {
             var interpreter = new AutoMateInterpreterThreaded(null, false) { License = license ?? CoreKey };
             interpreter.OnWriteToOutputLog += (s, e) => Output.Add(e.Text);
+            interpreter.OnTaskEnded += (s, e) => { };
             interpreter.InitializeWithFile(path);
             beforeStart?.Invoke(interpreter);
             interpreter.StartTask();
@@ -55,5 +60,11 @@ namespace AutoMate.Interpreter.Tests
         }
 
         protected readonly List<AutoMateInterpreterThreaded> Shutdowns = new List<AutoMateInterpreterThreaded>();
+
+        /// <summary>What an AMTEST step with HANDLER="name" does: the test plays the plug-in.</summary>
+        protected static void Handle(string name, Action<IActionRuntimeCallback, AmlParam, Func<bool>> handler)
+        {
+            AppDomain.CurrentDomain.SetData("AMTEST." + name, handler);
+        }
     }
 }
