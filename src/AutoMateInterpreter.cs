@@ -643,7 +643,7 @@ namespace AutoMate.Interpreter
 		/// </summary>
 		public void SetTriggerVariableValues(Dictionary<string, string> TriggerParameters)
 		{
-			if (_State == TaskInterpreterState.Loaded || _State == TaskInterpreterState.Done)
+			if (_State == TaskInterpreterState.Loaded || _State == TaskInterpreterState.Initialized || _State == TaskInterpreterState.Done)
 			{
 				_theRuntime.SetTriggerVariableValues(TriggerParameters);
 			}
