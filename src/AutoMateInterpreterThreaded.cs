@@ -154,7 +154,9 @@ namespace AutoMate.Interpreter
 
             // Runs the same dispatch loop as TaskExecutionProcessor, nested on the worker thread,
             // until the function or sub task ends, fails or is terminated.
-            while (!Terminate && State != TaskInterpreterState.Completed && State != TaskInterpreterState.Error && !_FunctionCompleted)
+            // A subtask ends in SubComplete; the loop runs at least once, so a SubComplete left by an
+            // earlier subtask does not end this one before its first command.
+            do
             {
                 TaskInterpreterCommand subCommand = WaitForCommand();
 
@@ -171,7 +173,7 @@ namespace AutoMate.Interpreter
                     ActionToProcess();
                     ActionToProcess = null;
                 }
-            }
+            } while (!Terminate && State != TaskInterpreterState.Completed && State != TaskInterpreterState.SubComplete && State != TaskInterpreterState.Error && !_FunctionCompleted);
             // Cleared here so the next sub execution starts its loop instead of exiting at once.
             _FunctionCompleted = false;
 

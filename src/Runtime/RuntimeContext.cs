@@ -2857,12 +2857,14 @@ namespace AutoMate.Interpreter.Runtime
                         executableStep = _CurrentStepQuery as ExecutableStep;
 
                         // Comments are never staged. A non-executable step such as a label sends
-                        // the phase machine to ExecuteStep instead of the step events.
+                        // the phase machine to ExecuteStep instead of the step events, once the
+                        // events still due (task start, the last step's error and end) have run.
                         if (!(_CurrentStepQuery is Comment))
                         {
                             if (executableStep == null && !(_CurrentStepQuery is Comment))
                             {
-                                _CurrentTaskPhase = TaskPhase.ExecuteStep;
+                                if (_CurrentTaskPhase == TaskPhase.MainExecutionBlock)
+                                    _CurrentTaskPhase = TaskPhase.ExecuteStep;
                             }
                             else
                             {

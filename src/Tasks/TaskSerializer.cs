@@ -53,6 +53,8 @@ namespace AutoMate.Tasks.Serializers
         private static Task Read(string aml, string defaultName)
         {
             XElement root = XElement.Parse(aml, LoadOptions.PreserveWhitespace);
+            if (!root.Name.LocalName.Equals("TASK", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The text is not a task: its root element is " + root.Name.LocalName + ".");
             var task = new Task { Name = Attr(root, "NAME") ?? defaultName };
             task.MetaGuid = Attr(root, "METAGUID");
             if (string.Equals(Attr(root, "ENCRYPTED"), "True", StringComparison.OrdinalIgnoreCase))

@@ -114,7 +114,7 @@ namespace AutoMate.Interpreter.Tests
             interpreter.InitializeWithFile(path, string.Empty, new List<Variable> { new Variable { Name = "given", DefaultValue = "external" } });
             interpreter.SetTriggerVariableValue("File", "in.csv");
             interpreter.StartTask();
-            interpreter.WaitForHasCompleted();
+            WaitForDone(interpreter);
             Assert.Equal("external in.csv", interpreter.VariableValueByName("r"));
         }
 

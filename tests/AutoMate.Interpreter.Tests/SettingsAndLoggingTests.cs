@@ -64,7 +64,7 @@ namespace AutoMate.Interpreter.Tests
             interpreter.InitializeWithFile(path);
             interpreter.AddTaskEventLogFile(additional);
             interpreter.StartTask();
-            interpreter.WaitForHasCompleted();
+            WaitForDone(interpreter);
             foreach (string log in new[] { instance, additional })
             {
                 Assert.Contains(File.ReadAllLines(log), l => l.Contains("TaskStart"));

@@ -53,10 +53,23 @@ namespace AutoMate.Interpreter.Tests
             interpreter.OnTaskEnded += (s, e) => { };
             interpreter.InitializeWithFile(path);
             beforeStart?.Invoke(interpreter);
-            interpreter.StartTask();
-            interpreter.WaitForHasCompleted();
             Shutdowns.Add(interpreter);
+            interpreter.StartTask();
+            WaitForDone(interpreter);
             return interpreter;
+        }
+
+        /// <summary>WaitForHasCompleted, bounded: a worker that failed is reported instead of waited for.</summary>
+        protected static void WaitForDone(AutoMateInterpreter interpreter)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!interpreter.HasCompletedEvent.WaitOne(20))
+            {
+                if (interpreter.ProcessorException != null)
+                    throw new Exception("The interpreter's worker failed.", interpreter.ProcessorException);
+                if (DateTime.Now > until)
+                    throw new TimeoutException("The task did not complete; state " + interpreter.State);
+            }
         }
 
         protected readonly List<AutoMateInterpreterThreaded> Shutdowns = new List<AutoMateInterpreterThreaded>();
