@@ -38,7 +38,14 @@ namespace AutoMate.VariableEngine
         private readonly CultureInfo _Culture;
         private readonly bool _Trace;
         private readonly List<Scope> _LocalScopes = new List<Scope>();
-        private readonly Stack<FunctionFrame> _Frames = new Stack<FunctionFrame>();
+        /// <summary>
+        /// The task-function calls in progress on this thread, innermost on top. It is shared by
+        /// the engines of a task and its subtasks, as a subtask's call may run its caller's function.
+        /// </summary>
+        [ThreadStatic]
+        private static Stack<FunctionFrame> _CallFrames;
+
+        private static Stack<FunctionFrame> Frames => _CallFrames ?? (_CallFrames = new Stack<FunctionFrame>(new[] { new FunctionFrame() }));
         private Scope _TaskScope = new Scope();
         private Scope _TriggerScope = new Scope();
         private Scope _StaticScope = new Scope();
@@ -52,7 +59,6 @@ namespace AutoMate.VariableEngine
             _StepErrorData = stepErrorData;
             _Culture = isCultureAware ? CultureInfo.GetCultureInfo(lcid) : CultureInfo.InvariantCulture;
             _Trace = new AutoMateDebugSettings().VariableEngine.Enabled;
-            _Frames.Push(new FunctionFrame());
         }
 
         public static bool AllowSingleQuoteExpressions { get; set; }
@@ -310,30 +316,30 @@ namespace AutoMate.VariableEngine
         /// <summary>Runs a task function through OnExecuteAMLFunction; its value is what it returned, null when nothing.</summary>
         private object CallTaskFunction(string name, List<object> args)
         {
-            _Frames.Push(new FunctionFrame());
+            Frames.Push(new FunctionFrame());
             try
             {
                 OnExecuteAMLFunction?.Invoke(name, args);
-                return _Frames.Peek().Result;
+                return Frames.Peek().Result;
             }
             finally
             {
-                _Frames.Pop();
+                Frames.Pop();
             }
         }
 
         /// <summary>Stores the running function's result: the value of the expression, or nothing (null).</summary>
         public void SetFunctionResultValue(string value)
         {
-            _Frames.Peek().Result = value == null ? null : ToInternal(EvaluateExpressionObjectResult(value));
+            Frames.Peek().Result = value == null ? null : ToInternal(EvaluateExpressionObjectResult(value));
         }
 
         public void SetFunctionResultUsingVariable(string variableName)
         {
-            _Frames.Peek().Result = Copy(GetVariableValueObject(variableName, 0));
+            Frames.Peek().Result = Copy(GetVariableValueObject(variableName, 0));
         }
 
-        public object GetFunctionResultVariableObj() => ToExternal(_Frames.Peek().Result);
+        public object GetFunctionResultVariableObj() => ToExternal(Frames.Peek().Result);
 
         #endregion
 
