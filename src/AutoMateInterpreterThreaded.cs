@@ -350,7 +350,7 @@ namespace AutoMate.Interpreter
             // Actions are accepted only while the worker is idle in WaitForCommand. In any other
             // state the slot would not be serviced, so the call throws.
             if (_State == TaskInterpreterState.Completed || _State == TaskInterpreterState.Initialized ||
-                _State == TaskInterpreterState.Paused || _State == TaskInterpreterState.Ready)
+                _State == TaskInterpreterState.Paused || _State == TaskInterpreterState.Breakpoint || _State == TaskInterpreterState.Ready)
             {
                 // Captured by the wrapper so an exception thrown on the worker is rethrown on the
                 // calling thread instead of ending the worker.
