@@ -17,6 +17,7 @@ namespace AutoMate.Interpreter.Tests
     {
         protected readonly string Data;
         protected readonly List<string> Output = new List<string>();
+        protected readonly List<OutputLogEventType> OutputTypes = new List<OutputLogEventType>();
 
         protected TaskTestBase()
         {
@@ -49,7 +50,7 @@ namespace AutoMate.Interpreter.Tests
         protected AutoMateInterpreterThreaded Run(string path, LicenseKeyInfo license = null, Action<AutoMateInterpreterThreaded> beforeStart = null)
         {
             var interpreter = new AutoMateInterpreterThreaded(null, false) { License = license ?? CoreKey };
-            interpreter.OnWriteToOutputLog += (s, e) => Output.Add(e.Text);
+            interpreter.OnWriteToOutputLog += (s, e) => { Output.Add(e.Text); OutputTypes.Add(e.Type); };
             interpreter.OnTaskEnded += (s, e) => { };
             interpreter.InitializeWithFile(path);
             beforeStart?.Invoke(interpreter);
