@@ -55,6 +55,9 @@ namespace AutoMate.Interpreter.Tests
             catch (ObjectDisposedException)
             {
             }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public void Dispose()

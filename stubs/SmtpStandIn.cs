@@ -39,12 +39,18 @@ namespace AutoMate.Interpreter.Tests
             {
                 while (true)
                     using (TcpClient client = _Listener.AcceptTcpClient())
-                        Converse(client.GetStream());
+                    {
+                        try { Converse(client.GetStream()); }
+                        catch (IOException) { }
+                    }
             }
             catch (SocketException)
             {
             }
             catch (ObjectDisposedException)
+            {
+            }
+            catch (InvalidOperationException)
             {
             }
         }
