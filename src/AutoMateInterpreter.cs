@@ -142,6 +142,7 @@ namespace AutoMate.Interpreter
 				{
 					case TaskInterpreterState.Breakpoint:
 					case TaskInterpreterState.Executing:
+					case TaskInterpreterState.Initialized:
 					case TaskInterpreterState.Loaded:
 					case TaskInterpreterState.Paused:
 						return false;
