@@ -35,7 +35,16 @@ namespace Example
             if (interpreter.ErrorStack != null && !string.IsNullOrEmpty(interpreter.ErrorStack.ErrorText))
                 Console.WriteLine("error: " + interpreter.ErrorStack.ErrorText);
             for (int i = 1; i < args.Length; i++)
-                Console.WriteLine(args[i] + " = " + interpreter.VariableValueByName(args[i]));
+            {
+                try
+                {
+                    Console.WriteLine(args[i] + " = " + interpreter.VariableValueByName(args[i]));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(args[i] + ": " + ex.Message);
+                }
+            }
 
             interpreter.Shutdown();
             return interpreter.Result == TaskResult.Success ? 0 : 1;
