@@ -355,7 +355,12 @@ namespace AutoMate.VariableEngine
         }
 
         /// <summary>Converts as VB's CBool: numbers are true when not zero, text True/False.</summary>
-        public bool EvaluateBooleanExpression(string expression) => ToBoolean(Parser.ParseExpression(expression, AllowSingleQuoteExpressions).Eval(this));
+        public bool EvaluateBooleanExpression(string expression)
+        {
+            bool result = ToBoolean(Parser.ParseExpression(expression, AllowSingleQuoteExpressions).Eval(this));
+            TraceEvaluation(expression, result);
+            return result;
+        }
 
         /// <summary>Replaces every %expression% of the text by its value; %% gives %.</summary>
         public string EvaluateAutoMateExpression(string expression)
