@@ -29,24 +29,8 @@ namespace AutoMate.VariableEngine
                     throw new VariableEngineVarDoesNotExistException(name, false);
                 return value;
             }
-            var dataset = container as DatasetVariableCatalog;
-            if (dataset != null)
-            {
-                if (dataset.HostedDataset.Tables.Count == 0 || dataset.HostedDataset.Tables[0].Rows.Count == 0)
-                    throw OutOfRange();
-                container = dataset.HostedDataset.Tables[0].Rows[0];
-            }
-            var row = container as DataRow;
-            if (row != null)
-            {
-                if (!row.Table.Columns.Contains(name))
-                    throw new VariableEngineVarDoesNotExistException(name, false);
-                return ToInternal(row[name]);
-            }
-            PropertyInfo property = container?.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            if (property == null)
-                throw new VariableEngineVarDoesNotExistException(name, false);
-            return property.GetValue(container, null);
+            DataRow row = Row(container, name);
+            return row != null ? ToInternal(row[name]) : Property(container, name).GetValue(container, null);
         }
 
         private void SetMember(object container, string name, object value)
@@ -59,6 +43,16 @@ namespace AutoMate.VariableEngine
                 structure.Set(name, value);
                 return;
             }
+            DataRow row = Row(container, name);
+            if (row != null)
+                row[name] = ConvertResultObjectToString(value);
+            else
+                Property(container, name).SetValue(container, value, null);
+        }
+
+        /// <summary>The row whose column is meant: a row itself, or a dataset's current (first) row; null for other values.</summary>
+        private static DataRow Row(object container, string column)
+        {
             var dataset = container as DatasetVariableCatalog;
             if (dataset != null)
             {
@@ -67,17 +61,17 @@ namespace AutoMate.VariableEngine
                 container = dataset.HostedDataset.Tables[0].Rows[0];
             }
             var row = container as DataRow;
-            if (row != null)
-            {
-                if (!row.Table.Columns.Contains(name))
-                    throw new VariableEngineVarDoesNotExistException(name, false);
-                row[name] = ConvertResultObjectToString(value);
-                return;
-            }
+            if (row != null && !row.Table.Columns.Contains(column))
+                throw new VariableEngineVarDoesNotExistException(column, false);
+            return row;
+        }
+
+        private static PropertyInfo Property(object container, string name)
+        {
             PropertyInfo property = container?.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (property == null)
                 throw new VariableEngineVarDoesNotExistException(name, false);
-            property.SetValue(container, value, null);
+            return property;
         }
 
         private int[] Indexes(List<object> args) => args.Select(a => (int)Math.Round(Number(a))).ToArray();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using AutoMate.Constructs.v11.Licensing;
 using AutoMate.Interpreter.API;
 using AutoMate.Plugins;
 using AutoMate.Resources.Interpreter;
@@ -137,7 +136,11 @@ namespace AutoMate.Interpreter.Tests
         [Fact]
         public void WithoutTheLicenceTheFirstStepIsNotLicensed()
         {
-            var interpreter = Run(WriteTask("Unlicensed", Main("<AMVARIABLE NAME=\"x\" VALUE=\"1\" />")), new LicenseKeyInfo());
+            var interpreter = new AutoMateInterpreterThreaded(null, false);
+            Shutdowns.Add(interpreter);
+            interpreter.InitializeWithFile(WriteTask("Unlicensed", Main("<AMVARIABLE NAME=\"x\" VALUE=\"1\" />")));
+            interpreter.StartTask();
+            WaitForDone(interpreter);
             Assert.NotEqual(TaskResult.Success, interpreter.Result);
             Assert.Equal(60012, interpreter.ErrorStack.ErrorCode);
             Assert.Equal(1, interpreter.ErrorStack.StackItems[0].StepNumber);
