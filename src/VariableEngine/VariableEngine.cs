@@ -31,10 +31,6 @@ namespace AutoMate.VariableEngine
 
         private static readonly Scope SharedScope = new Scope();
 
-        private readonly IAutoMateOperations _Operations;
-        private readonly IRunningTaskMetrics _Metrics;
-        private readonly IAutoMateRuntimeProperties _RuntimeProperties;
-        private readonly StepErrorData _StepErrorData;
         private readonly CultureInfo _Culture;
         private readonly bool _Trace;
         private readonly List<Scope> _LocalScopes = new List<Scope>();
@@ -53,10 +49,6 @@ namespace AutoMate.VariableEngine
 
         public VariableEngine(IAutoMateOperations operations, IRunningTaskMetrics metrics, IAutoMateRuntimeProperties runtimeProperties, StepErrorData stepErrorData, bool isCultureAware, int lcid)
         {
-            _Operations = operations;
-            _Metrics = metrics;
-            _RuntimeProperties = runtimeProperties;
-            _StepErrorData = stepErrorData;
             _Culture = isCultureAware ? CultureInfo.GetCultureInfo(lcid) : CultureInfo.InvariantCulture;
             _Trace = new AutoMateDebugSettings().VariableEngine.Enabled;
         }
