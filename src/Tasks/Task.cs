@@ -126,7 +126,6 @@ namespace AutoMate.Tasks
 
     public class Comment : IStep
     {
-        public string Text { get; internal set; }
         public int StepIndex { get; internal set; }
         public string StepInstanceId { get; internal set; }
         public IStepBlock Parent { get; internal set; }

@@ -135,7 +135,7 @@ namespace AutoMate.Tasks.Serializers
             if (name.Equals("LABEL", StringComparison.OrdinalIgnoreCase))
                 return new Label { Name = Attr(e, "NAME"), StepIndex = index++, Parent = parent, IsDisabled = disabled };
             if (name.Equals("COMMENT", StringComparison.OrdinalIgnoreCase))
-                return new Comment { Text = e.Value, StepIndex = index++, Parent = parent, IsDisabled = disabled };
+                return new Comment { StepIndex = index++, Parent = parent, IsDisabled = disabled };
 
             string aml = new XElement(e.Name, e.Attributes()).ToString(SaveOptions.DisableFormatting);
             ExecutableStep step = e.HasElements ? new ExecutableBlock { ElementName = name } : new ExecutableStep();

@@ -191,10 +191,7 @@ namespace AutoMate.VariableEngine
         public VariableEngineVarDoesNotExistException(string variableName, bool flag)
             : base(flag ? "The default value of the task variable '" + variableName + "' names a variable that does not exist." : "The variable '" + variableName + "' does not exist.", VariableDoesNotExist)
         {
-            VariableName = variableName;
         }
-
-        public string VariableName { get; private set; }
     }
 
     public delegate void ExecuteAMLFunctionHandler(string FunctionName, List<object> Arguments);
