@@ -142,7 +142,6 @@ namespace AutoMate.Interpreter
 				{
 					case TaskInterpreterState.Breakpoint:
 					case TaskInterpreterState.Executing:
-					case TaskInterpreterState.Initialized:
 					case TaskInterpreterState.Loaded:
 					case TaskInterpreterState.Paused:
 						return false;
@@ -644,7 +643,7 @@ namespace AutoMate.Interpreter
 		/// </summary>
 		public void SetTriggerVariableValues(Dictionary<string, string> TriggerParameters)
 		{
-			if (_State == TaskInterpreterState.Loaded || _State == TaskInterpreterState.Initialized || _State == TaskInterpreterState.Done)
+			if (_State == TaskInterpreterState.Loaded || _State == TaskInterpreterState.Done)
 			{
 				_theRuntime.SetTriggerVariableValues(TriggerParameters);
 			}
@@ -1025,6 +1024,8 @@ namespace AutoMate.Interpreter
     /// </summary>
     private void ApplyRuntimeEventBaseEventArgs(RuntimeEventBaseEventArgs theArgs)
     {
+      if (_theRuntime == null)
+        return;
       theArgs.FunctionName = _theRuntime.CurrentFunctionName;
       theArgs.StepIndex = _theRuntime.CurrentStepIndex;
       theArgs.TaskName = _theRuntime.CurrentTaskName;

@@ -7,15 +7,15 @@ namespace AutoMate.Interpreter.API
     {
         None = 0,
         Initializing,
-        Initialized,
         Loaded,
+        Initialized = Loaded,
         Ready,
         Executing,
         Paused,
         Breakpoint,
         SubComplete,
-        Completed,
         Done,
+        Completed = Done,
         Error,
         Stopped
     }

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using AutoMate.Interpreter.API;
+using AutoMate.Plugins;
 using Xunit;
 
 namespace AutoMate.Interpreter.Tests
@@ -14,6 +17,7 @@ namespace AutoMate.Interpreter.Tests
         public ThreadedInterpreterTests()
         {
             Handle("where", (cb, aml, aborting) => _Worker = Thread.CurrentThread);
+            Handle("fail", (cb, aml, aborting) => { throw new AutoMateException("boom", 1); });
             Handle("spin", (cb, aml, aborting) =>
             {
                 var until = DateTime.Now.AddSeconds(10);
@@ -102,6 +106,43 @@ namespace AutoMate.Interpreter.Tests
                 Assert.True(waiter.Join(5000));
             }
             Assert.Equal(TaskResult.Success, interpreter.Result);
+        }
+
+        [Fact]
+        public void ARestoreBeforeTheRunIsSeenAndTheHostReadsTheResultAfterIt()
+        {
+            var interpreter = Load("<AMVARIABLE ACTIVITY=\"set\" NAME=\"n\" VALUE=\"%n + 1%\" />");
+            interpreter.RestoreTaskVariables("<VARIABLES><VARIABLE NAME=\"n\" TYPE=\"Variable\">41</VARIABLE></VARIABLES>");
+            interpreter.StartTask();
+            WaitForDone(interpreter);
+            Assert.Equal("42", interpreter.EvaluateExpression("n"));
+        }
+
+        [Fact]
+        public void AFailingWorkerEndsTheWaitWithItsException()
+        {
+            string missing = Path.Combine(Data, "missing.aml");
+            var interpreter = Load("<AMTEST HANDLER=\"fail\" AM_ONERROR=\"CONTINUE\" AM_ERRORACTION1=\"RUN;" + missing + "\" />");
+            Exception thrown = null;
+            var waiter = new Thread(() => { try { interpreter.WaitForHasCompleted(); } catch (Exception e) { thrown = e; } });
+            interpreter.StartTask();
+            waiter.Start();
+            Assert.True(waiter.Join(5000));
+            Assert.NotNull(thrown);
+            Assert.Same(interpreter.ProcessorException, thrown);
+        }
+
+        [Fact]
+        public void StateEventsAttachedBeforeInitializingFollowTheRunToDone()
+        {
+            var interpreter = new AutoMateInterpreterThreaded(null, false) { License = CoreKey };
+            Shutdowns.Add(interpreter);
+            var states = new List<TaskInterpreterState>();
+            interpreter.OnTaskStateChanged += (s, e) => states.Add(e.NewState);
+            interpreter.InitializeWithFile(WriteTask("States", Main("<AMVARIABLE NAME=\"x\" VALUE=\"1\" />")));
+            interpreter.StartTask();
+            WaitForDone(interpreter);
+            Assert.Equal(new List<TaskInterpreterState> { TaskInterpreterState.Initializing, TaskInterpreterState.Loaded, TaskInterpreterState.Executing, TaskInterpreterState.Done }, states);
         }
     }
 }
