@@ -135,9 +135,7 @@ namespace AutoMate.Interpreter
             }
             string CurrentFolderPath = string.Empty;
 
-            // FirstChild must be the root element; an XML declaration or comment placed first
-            // would yield an empty list.
-            RecurseManagedTaskFolderForNames(doc.FirstChild, rv, CurrentFolderPath, WithCommaDelimitedID);
+            RecurseManagedTaskFolderForNames(doc.DocumentElement, rv, CurrentFolderPath, WithCommaDelimitedID);
 
 
             return rv;

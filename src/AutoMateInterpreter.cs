@@ -716,15 +716,11 @@ namespace AutoMate.Interpreter
 				return _theRuntime._VariableEngine.SaveVariableScopeToXmlString(AutoMateVariableScopeType.Local);
 			}
 		}
-		/// <summary>
-		/// With OpenOrCreate an existing longer file is not truncated, so old bytes can remain past
-		/// the new data.
-		/// </summary>
 		public void SaveTaskVariables(string Filename, bool OverwriteIfExists)
 		{
 			FileStream fs = null;
 			if (OverwriteIfExists)
-				fs = FileUtilities.Open(Filename, FileMode.OpenOrCreate);
+				fs = FileUtilities.Open(Filename, FileMode.Create);
 			else
 				fs = FileUtilities.Open(Filename, FileMode.CreateNew);
 
@@ -735,14 +731,14 @@ namespace AutoMate.Interpreter
 			fs.Close();
 		}
 		/// <summary>
-		/// OpenOrCreate keeps any bytes past the new text. The stream is closed without disposing
-		/// the writer, so the Flush call is what pushes the text out.
+		/// The stream is closed without disposing the writer, so the Flush call is what pushes the
+		/// text out.
 		/// </summary>
 		public void SaveTaskVariables(string Filename, System.Text.Encoding theEncoding, bool OverwriteIfExists)
 		{
 			FileStream fs = null;
 			if (OverwriteIfExists)
-				fs = FileUtilities.Open(Filename, FileMode.OpenOrCreate);
+				fs = FileUtilities.Open(Filename, FileMode.Create);
 			else
 				fs = FileUtilities.Open(Filename, FileMode.CreateNew);
 
@@ -756,8 +752,9 @@ namespace AutoMate.Interpreter
 			}
 		}
 		/// <summary>
-		/// Files of 3 bytes or less are always treated as the stream format. A leading '&lt;' or
-		/// the bytes 255, 254 (a UTF-16 little-endian byte order mark) mark the file as XML text.
+		/// Files of 3 bytes or less are always treated as the stream format. A leading '&lt;', the
+		/// '\u0001' of encrypted text, or a UTF-16 little-endian (255, 254) or UTF-8 (239, 187, 191)
+		/// byte order mark marks the file as XML text.
 		/// </summary>
 		public void RestoreSharedVariablesFromFile(string VariableFilePath, System.Text.Encoding FileEncoding, string Passphrase)
 		{
@@ -769,7 +766,7 @@ namespace AutoMate.Interpreter
 				fs.Read(bytes, 0, 3);
 				//'<' char's character point on unicode - 60 && PS: UTF-16 "BOM" Else can be corrupted by files like 12-22-2011-Enterprise-publish-test_variables.amvar
 				//&&-> https://en.wikipedia.org/wiki/Unicode_character_property#General_Category UTF-16 BOMs -> 255 & 254
-				if (bytes[0] == '<' || bytes[0] == 255 && bytes[1] == 254 )
+				if (bytes[0] == '<' || bytes[0] == 1 || bytes[0] == 255 && bytes[1] == 254 || bytes[0] == 239 && bytes[1] == 187 && bytes[2] == 191)
 					isXmlFile = true;
 			}
 			fs.Close();
@@ -832,7 +829,7 @@ namespace AutoMate.Interpreter
 		{
 			FileStream fs = null;
 			if (OverwriteIfExists)
-				fs = FileUtilities.Open(Filename, FileMode.OpenOrCreate);
+				fs = FileUtilities.Open(Filename, FileMode.Create);
 			else
 				fs = FileUtilities.Open(Filename, FileMode.CreateNew);
 
@@ -844,7 +841,7 @@ namespace AutoMate.Interpreter
 		}
 		/// <summary>
 		/// Unlike the other save overloads, this one skips quietly when the file exists and
-		/// overwrite is off, and otherwise truncates with FileMode.Create.
+		/// overwrite is off.
 		/// </summary>
 		public void SaveSharedVariables(string Filename, System.Text.Encoding theEncoding, bool OverwriteIfExists, string Passphrase)
 		{
@@ -1104,18 +1101,11 @@ namespace AutoMate.Interpreter
         OnTaskEnded(Sender, args);
       }
     }
-		/// <summary>
-		/// When no handler is attached, this overload returns early, so the end-of-task log entry
-		/// in the other overload is skipped as well.
-		/// </summary>
 		internal void RaiseTaskEnded(TaskResult theTaskResult, TimeSpan ExecutionTime)
 		{
-			if (OnTaskEnded != null)
-			{
 				TaskEndedArgs Args = new TaskEndedArgs() { Result = theTaskResult, ExecutionTime = ExecutionTime };
         ApplyRuntimeEventBaseEventArgs(Args);
         RaiseTaskEnded(this, Args);
-			}
 		}
 		internal void RaiseStepStarted(object Sender, StepStartedArgs args)
 		{
@@ -1127,12 +1117,9 @@ namespace AutoMate.Interpreter
 		}
 		internal void RaiseStepStarted()
 		{
-			if (OnStepStarted != null)
-			{
         StepStartedArgs Args = new StepStartedArgs();
         ApplyRuntimeEventBaseEventArgs(Args);
         RaiseStepStarted(this, Args);
-			}
 		}
     internal void RaiseTaskFunctionStarted(object Sender, TaskFunctionStartedArgs args)
     {
@@ -1227,18 +1214,11 @@ namespace AutoMate.Interpreter
     {
       RaiseWriteToOutputLog(text, type, OutputLogEventTargetType.Local);
     }
-		/// <summary>
-		/// Nothing is logged when no handler is attached, because the overload that logs is reached
-		/// only inside this check.
-		/// </summary>
 		internal void RaiseWriteToOutputLog(string text, OutputLogEventType type, OutputLogEventTargetType target)
 		{
-			if (OnWriteToOutputLog != null)
-			{
 				WriteToOutputLogArgs Args = new WriteToOutputLogArgs() { Text = text, Type = type, Target = target };
         ApplyRuntimeEventBaseEventArgs(Args);
         RaiseWriteToOutputLog(this, Args);
-			}
 		}
 		internal void RaiseProgressChanged(object Sender, ProgressChangedArgs args)
 		{
@@ -1268,12 +1248,9 @@ namespace AutoMate.Interpreter
 
     internal void RaiseStepError(string errorMessage, int errorCode)
     {
-      if (OnStepError != null)
-      {
         StepErrorArgs Args = new StepErrorArgs() { ErrorMessage = errorMessage, ErrorCode = errorCode };
         ApplyRuntimeEventBaseEventArgs(Args);
         RaiseStepError(this, Args);
-      }
     }
 
 
@@ -1288,13 +1265,10 @@ namespace AutoMate.Interpreter
 		}
     internal void RaiseStepEnded(int StepIndex)
     {
-      if (OnStepEnded != null)
-      {
         StepEndedArgs Args = new StepEndedArgs();
         ApplyRuntimeEventBaseEventArgs(Args);
         Args.StepIndex = StepIndex;
         RaiseStepEnded(this, Args);
-      }
     }
 
     internal void RaiseSubtaskStarted(object Sender, SubtaskStartedArgs args)

@@ -9,7 +9,7 @@ namespace AutoMate.Interpreter.Tests
         {
             string path = Path.Combine(Data, "Tasks.atl");
             File.WriteAllText(path,
-                "<AMTASKFILE>" +
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><AMTASKFILE>" +
                 "<TASK NAME=\"Top\" ID=\"{1}\" FILENAME=\"c:\\top.aml\" />" +
                 "<TASKFOLDER NAME=\"Reports\"><TASKFOLDER NAME=\"Daily\">" +
                 "<TASK NAME=\"Run\" ID=\"{2}\" FILENAME=\"c:\\run.aml\" />" +

@@ -131,9 +131,12 @@ namespace AutoMate.Interpreter.Tests
             string xml = interpreter.SaveTaskVariables();
             var stream = new MemoryStream();
             interpreter.SaveTaskVariables(stream);
+            string file = Path.Combine(Data, "vars.xml");
+            File.WriteAllText(file, new string('x', 20000));
+            interpreter.SaveTaskVariables(file, Encoding.UTF8, true);
 
             string reader = WriteTask("Reader", Main("<AMVARIABLE NAME=\"r\" VALUE=\"%n + 1% %people(2).Age% %person.Name% %x(2)% %x(3)%|\" />"));
-            foreach (Action<AutoMateInterpreter> restore in new Action<AutoMateInterpreter>[] { i => i.RestoreTaskVariables(xml), i => { stream.Position = 0; i.RestoreTaskVariables(stream); } })
+            foreach (Action<AutoMateInterpreter> restore in new Action<AutoMateInterpreter>[] { i => i.RestoreTaskVariables(xml), i => { stream.Position = 0; i.RestoreTaskVariables(stream); }, i => i.RestoreTaskVariables(file, Encoding.UTF8) })
             {
                 var restored = new AutoMateInterpreter(null, false) { License = CoreKey };
                 restored.InitializeWithFile(reader);
@@ -151,12 +154,15 @@ namespace AutoMate.Interpreter.Tests
             var engine = interpreter._theRuntime._VariableEngine;
             engine.AddVariable("counter", "1", new VariableCatalogEntryParameters { Scope = AutoMateVariableScopeType.application });
             string file = Path.Combine(Data, "shared.txt");
-            interpreter.SaveSharedVariables(file, Encoding.Unicode, true, "secret");
-            Assert.DoesNotContain("counter", File.ReadAllText(file));
-            engine.UpdateVariableValue("counter", "2");
+            foreach (Encoding encoding in new[] { Encoding.Unicode, Encoding.UTF8 })
+            {
+                interpreter.SaveSharedVariables(file, encoding, true, "secret");
+                Assert.DoesNotContain("counter", File.ReadAllText(file));
+                engine.UpdateVariableValue("counter", "2");
 
-            interpreter.RestoreSharedVariablesFromFile(file, Encoding.Unicode, "secret");
-            Assert.Equal("1", interpreter.EvaluateExpression("counter"));
+                interpreter.RestoreSharedVariablesFromFile(file, encoding, "secret");
+                Assert.Equal("1", interpreter.EvaluateExpression("counter"));
+            }
         }
 
         [Fact]

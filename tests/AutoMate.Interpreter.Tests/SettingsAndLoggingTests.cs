@@ -60,7 +60,6 @@ namespace AutoMate.Interpreter.Tests
             string instance = Path.Combine(Data, "instance.txt"), additional = Path.Combine(Data, "more", "additional.txt");
             var interpreter = new AutoMateInterpreterThreaded(null, false, true, instance) { License = CoreKey };
             Shutdowns.Add(interpreter);
-            interpreter.OnTaskEnded += (s, e) => { };
             interpreter.InitializeWithFile(path);
             interpreter.AddTaskEventLogFile(additional);
             interpreter.StartTask();
@@ -70,6 +69,18 @@ namespace AutoMate.Interpreter.Tests
                 Assert.Contains(File.ReadAllLines(log), l => l.Contains("TaskStart"));
                 Assert.Contains(File.ReadAllLines(log), l => l.Contains("TaskSuccess"));
             }
+        }
+
+        [Fact]
+        public void AHostWithoutHandlersGetsTheStepAndTaskEndLines()
+        {
+            WriteSettings(LogSettings("<TextLogStepStart>true</TextLogStepStart><TextLogStepEnd>true</TextLogStepEnd>"));
+            var interpreter = new AutoMateInterpreter(null, false) { License = CoreKey };
+            interpreter.InitializeWithFile(WriteTask("Quiet", Main("<AMVARIABLE NAME=\"x\" VALUE=\"1\" />")));
+            interpreter.StartTask();
+            string[] lines = Lines("task.txt");
+            foreach (string type in new[] { "StepStart", "StepEndSuccess", "TaskSuccess" })
+                Assert.Contains(lines, l => l.Contains(type));
         }
 
         [Fact]

@@ -51,7 +51,6 @@ namespace AutoMate.Interpreter.Tests
         {
             var interpreter = new AutoMateInterpreterThreaded(null, false) { License = license ?? CoreKey };
             interpreter.OnWriteToOutputLog += (s, e) => { Output.Add(e.Text); OutputTypes.Add(e.Type); };
-            interpreter.OnTaskEnded += (s, e) => { };
             interpreter.InitializeWithFile(path);
             beforeStart?.Invoke(interpreter);
             Shutdowns.Add(interpreter);
