@@ -406,6 +406,8 @@ namespace AutoMate.Interpreter
 				// pause lands before that step runs.
 				if (_theRuntime.StepIsStaged)
 				{
+					if (PerStepDelay > TimeSpan.Zero)
+						Thread.Sleep(PerStepDelay);
 					theBreakpoint = GetBreakpointReference(_theRuntime.CurrentFunctionName, _theRuntime.CurrentStepNumber);
 					if (theBreakpoint != null)
 					{
@@ -469,6 +471,7 @@ namespace AutoMate.Interpreter
           }
           else
             State = TaskInterpreterState.SubComplete;
+          RaiseSubtaskEnded(_State);
           // && binds tighter than ||, so a Critical result shuts down the logger whatever
           // ExecutingRootRuntime returns.
           if (ExecutingRootRuntime && _theRuntime.FinalTaskResult == TaskResult.Failed || _theRuntime.FinalTaskResult == TaskResult.Critical)

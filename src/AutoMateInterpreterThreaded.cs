@@ -108,14 +108,6 @@ namespace AutoMate.Interpreter
             // set thread name for identification
             _TaskExecutionProcessorThread.Name = "AutoMate Interpreter Thread";           
 
-            // set the culture if we are not culture aware (#7398) before starting the thread
-            if (!InterpreterSettings.IsCultureAware)
-            {
-                // CurrentCulture must be set before Start. Every task step then formats and parses
-                // with the configured LCID instead of the host culture.
-                _TaskExecutionProcessorThread.CurrentCulture = CultureInfo.GetCultureInfo(InterpreterSettings.WorkingCultureLCID);
-            }
-
             _TaskExecutionProcessorThread.Start();
         }
 
@@ -225,6 +217,10 @@ namespace AutoMate.Interpreter
         /// </summary>
         internal override void TaskExecutionProcessor()
         {
+            // set the culture if we are not culture aware (#7398) on the worker itself
+            if (!InterpreterSettings.IsCultureAware)
+                Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(InterpreterSettings.WorkingCultureLCID);
+
             try
             {
                 // This local shadows the Command field. The field remains the shared mailbox,

@@ -1195,6 +1195,7 @@ namespace AutoMate.Interpreter.Runtime
                 // (We do this before and after since data might be lost otherwise)
                 RuntimeLogger.UpdateRuntimeProperties(new ReadOnlyRuntimeProperties(subtaskRuntime));
 
+                _Interpreter._theRuntime._RootInterpreter.RaiseSubtaskStarted(TaskInterpreterState.Executing);
                 _Interpreter._theRuntime._RootInterpreter.StartSubExecution(null);
 
                 // Reset the logger back to our values.

@@ -249,7 +249,9 @@ namespace AutoMate.VariableEngine
             target[entry.Properties.Name] = flag ? entry : new VariableCatalogEntry(entry.Properties.Copy(), Copy(entry.Value));
         }
 
-        public VariableProperties GetVariablePropertiesForVariableName(string name, AutoMateVariableScopeType scope) => Find(name, scope)?.Properties;
+        /// <summary>A lookup in Static (the host's lookup without a scope) searches every visible scope, as find does.</summary>
+        public VariableProperties GetVariablePropertiesForVariableName(string name, AutoMateVariableScopeType scope) =>
+            Find(name, scope == AutoMateVariableScopeType.Static ? AutoMateVariableScopeType.find : scope)?.Properties;
 
         public List<VariablePropertiesOfType> GetVariablePropertiesInScope(AutoMateVariableScopeType scope)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using AutoMate.Interpreter.API;
 using AutoMate.Plugins;
@@ -25,6 +26,22 @@ namespace AutoMate.Interpreter.Tests
             Assert.Equal(TaskInterpreterState.Done, interpreter.State);
             Assert.Equal(TaskResult.Success, interpreter.Result);
             Assert.Equal("42", interpreter.VariableValueByName("x"));
+        }
+
+        [Fact]
+        public void PerStepDelayWaitsBeforeEachStep()
+        {
+            string path = WriteTask("Slow", Main("<AMVARIABLE NAME=\"x\" VALUE=\"1\" />" + SetStep("x", "2") + SetStep("x", "3")));
+            Func<int, long> run = delay =>
+            {
+                var interpreter = new AutoMateInterpreter(null, false) { License = CoreKey, PerStepDelay = TimeSpan.FromMilliseconds(delay) };
+                interpreter.InitializeWithFile(path);
+                var watch = Stopwatch.StartNew();
+                interpreter.StartTask();
+                return watch.ElapsedMilliseconds;
+            };
+            long plain = run(0), delayed = run(60);
+            Assert.True(delayed >= 3 * 60 && delayed > 2 * plain, plain + " ms without the delay, " + delayed + " ms with it");
         }
 
         private static string If(string expression, string then, string otherwise) =>

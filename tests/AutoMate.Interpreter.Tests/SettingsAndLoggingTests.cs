@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AutoMate.Interpreter.Runtime;
 using AutoMate.Logging;
 using AutoMate.Utilities.v11;
@@ -38,12 +39,14 @@ namespace AutoMate.Interpreter.Tests
         }
 
         [Fact]
-        public void InterpreterSettingsFileSwitchesCultureAwarenessOff()
+        public void WithoutCultureAwarenessTheWorkerTakesTheSettingsLcidAndTheHostKeepsItsCulture()
         {
             File.WriteAllText(Path.Combine(Data, "AutoMate_InterpreterSettings.xml"), "<InterpreterSettings><IsCultureAware LCID=\"1031\">false</IsCultureAware></InterpreterSettings>");
-            var settings = new AutoMateInterpreterSettings();
-            Assert.False(settings.IsCultureAware);
-            Assert.Equal(1031, settings.WorkingCultureLCID);
+            string host = Thread.CurrentThread.CurrentCulture.Name, worker = null;
+            Handle("culture", (cb, aml, aborting) => worker = Thread.CurrentThread.CurrentCulture.Name);
+            Run(WriteTask("Culture", Main("<AMTEST HANDLER=\"culture\" />")));
+            Assert.Equal("de-DE", worker);
+            Assert.Equal(host, Thread.CurrentThread.CurrentCulture.Name);
         }
 
         [Fact]

@@ -57,6 +57,19 @@ namespace AutoMate.Interpreter.Tests
         }
 
         [Fact]
+        public void EachSubtaskRaisesItsStartedAndEndedEvents()
+        {
+            string step = "<AMTEST HANDLER=\"sub\" FILE=\"" + WriteTask("Child", Main("<AMVARIABLE NAME=\"a\" VALUE=\"1\" />")) + "\" />";
+            var events = new List<string>();
+            Run(Parent(step + step), null, i =>
+            {
+                i.OnSubtaskStarted += (s, e) => events.Add("started " + e.TaskName);
+                i.OnSubtaskEnded += (s, e) => events.Add("ended " + e.TaskName);
+            });
+            Assert.Equal(new[] { "started Child", "ended Child", "started Child", "ended Child" }, events);
+        }
+
+        [Fact]
         public void SubtaskRunsByManagedNameAndById()
         {
             string child = WriteTask("Child", Main("<AMVARIABLE ACTIVITY=\"set\" NAME=\"shared\" VALUE=\"%shared%+\" />"));

@@ -104,6 +104,13 @@ namespace AutoMate.Interpreter.Tests
         }
 
         [Fact]
+        public void PropertyLookupWithoutAScopeFindsTaskVariablesAndConstants()
+        {
+            Assert.Equal("x", _Interpreter.GetVariablePropertiesForVariableName("x").Name);
+            Assert.True(_Interpreter.GetVariablePropertiesForVariableName("Region").ReadOnly);
+        }
+
+        [Fact]
         public void TaskFunctionCallRaisesTheEventAndYieldsTheStoredResult()
         {
             var engine = new Engine(null, null, null, new StepErrorData(), false, 0);
