@@ -40,7 +40,7 @@ namespace AutoMate.Interpreter.Tests
                 interpreter.StartTask();
                 return watch.ElapsedMilliseconds;
             };
-            long plain = run(0), delayed = run(60);
+            long delayed = run(60), plain = run(0);
             Assert.True(delayed >= 3 * 60 && delayed > 2 * plain, plain + " ms without the delay, " + delayed + " ms with it");
         }
 
