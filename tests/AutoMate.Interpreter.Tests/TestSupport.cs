@@ -59,17 +59,13 @@ namespace AutoMate.Interpreter.Tests
             return interpreter;
         }
 
-        /// <summary>WaitForHasCompleted, bounded: a worker that failed is reported instead of waited for.</summary>
+        /// <summary>WaitForHasCompleted, bounded.</summary>
         protected static void WaitForDone(AutoMateInterpreter interpreter)
         {
-            var until = DateTime.Now.AddSeconds(20);
-            while (!interpreter.HasCompletedEvent.WaitOne(20))
-            {
-                if (interpreter.ProcessorException != null)
-                    throw new Exception("The interpreter's worker failed.", interpreter.ProcessorException);
-                if (DateTime.Now > until)
-                    throw new TimeoutException("The task did not complete; state " + interpreter.State);
-            }
+            if (!interpreter.HasCompletedEvent.WaitOne(20000))
+                throw new TimeoutException("The task did not complete; state " + interpreter.State);
+            if (interpreter.ProcessorException != null)
+                throw new Exception("The interpreter's worker failed.", interpreter.ProcessorException);
         }
 
         protected readonly List<AutoMateInterpreterThreaded> Shutdowns = new List<AutoMateInterpreterThreaded>();
