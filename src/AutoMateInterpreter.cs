@@ -390,8 +390,9 @@ namespace AutoMate.Interpreter
 			if (ExecutingRootRuntime && this.TaskTimeout.TotalMilliseconds > 0)
 			{
         _TaskTimeoutTimer.Interval = this.TaskTimeout.TotalMilliseconds;
-        // The handler is attached on every call, so a task started again after a pause or
-        // breakpoint stacks another subscription on the same timer.
+        // The handler is detached first, so a task started again after a pause or breakpoint
+        // keeps a single subscription on the same timer.
+        _TaskTimeoutTimer.Elapsed -= TaskTimeoutTimer_Elapsed;
         _TaskTimeoutTimer.Elapsed += TaskTimeoutTimer_Elapsed;
         // AutoReset false makes the timer fire at most once per Start.
         _TaskTimeoutTimer.AutoReset = false;
@@ -672,9 +673,8 @@ namespace AutoMate.Interpreter
 			}
 			else//Restoring from a stream-based variable file
 			{
-				fs = FileUtilities.OpenRead(VariableFilePath);
-				RestoreTaskVariables(fs);
-				fs.Close();
+				using (fs = FileUtilities.OpenRead(VariableFilePath))
+					RestoreTaskVariables(fs);
 			}
 		}
 		/// <summary>
@@ -785,9 +785,8 @@ namespace AutoMate.Interpreter
 			}
 			else//Restoring from a stream-based variable file
 			{
-				fs = FileUtilities.OpenRead(VariableFilePath);
-				RestoreSharedVariables(fs);
-				fs.Close();
+				using (fs = FileUtilities.OpenRead(VariableFilePath))
+					RestoreSharedVariables(fs);
 			}
 		}
 		public void RestoreSharedVariables(string VariableXML)
@@ -1533,8 +1532,8 @@ namespace AutoMate.Interpreter
 		}
 		/// <summary>
 		/// Named events live in the Global namespace and so are shared across sessions. Each one is
-		/// only opened here: one created by this call has never been signalled, so it is dropped as
-		/// a null slot and not waited on.
+		/// only opened here: one created by this call has never been signalled, so it is closed again
+		/// and left as a null slot, not waited on.
 		/// </summary>
 		public void ProcessSuspendResumeStates(string IncludeSpecificInstanceId)
 		{
@@ -1577,7 +1576,10 @@ namespace AutoMate.Interpreter
 				}
 			}
 			if (createdNew)
+			{
+				theHandles[0].Close();
 				theHandles[0] = null;
+			}
 
 			createdNew = false;
 			attempt = 0;
@@ -1595,7 +1597,10 @@ namespace AutoMate.Interpreter
 				}
 			}
 			if (createdNew)
+			{
+				theHandles[1].Close();
 				theHandles[1] = null;
+			}
 
 			createdNew = false;
 			// The per-instance events get the instance id appended to their names; unlike the
@@ -1604,11 +1609,17 @@ namespace AutoMate.Interpreter
 			{
 				theHandles[2] = new EventWaitHandle(false, EventResetMode.ManualReset, suspendTaskName + IncludeSpecificInstanceId, out createdNew);
 				if (createdNew)
+				{
+					theHandles[2].Close();
 					theHandles[2] = null;
+				}
 				createdNew = false;
 				theHandles[3] = new EventWaitHandle(false, EventResetMode.ManualReset, resumeTaskName + IncludeSpecificInstanceId, out createdNew);
 				if (createdNew)
+				{
+					theHandles[3].Close();
 					theHandles[3] = null;
+				}
 			}
 
 			bool[] theSignaled = new bool[4];

@@ -21,6 +21,9 @@ namespace AutoMate.Interpreter
         /// previous one overwrites it, so only the last command is seen.
         /// </summary>
         private TaskInterpreterCommand Command = TaskInterpreterCommand.None;
+        // Writers and the worker's read-and-reset take this lock, so no command is lost between
+        // the worker's read and its reset.
+        private readonly object CommandLock = new object();
         private bool Terminate = false;
         /// <summary>
         /// Holds at most one pending action. SubmitActionToThread serialises callers under
@@ -57,7 +60,7 @@ namespace AutoMate.Interpreter
             // StopTask runs first so a running task leaves its loop and returns to WaitForCommand,
             // where the Terminate command can be picked up.
             StopTask();
-            Command = TaskInterpreterCommand.Terminate;
+            lock (CommandLock) Command = TaskInterpreterCommand.Terminate;
 
             // Waits at most 15 seconds. If the worker has not finished by then, Shutdown returns
             // anyway and leaves the thread alive.
@@ -70,7 +73,7 @@ namespace AutoMate.Interpreter
         /// </summary>
         public void StartTask()
         {
-            Command = TaskInterpreterCommand.Run;
+            lock (CommandLock) Command = TaskInterpreterCommand.Run;
         }
 
 
@@ -79,7 +82,7 @@ namespace AutoMate.Interpreter
         /// </summary>
         public void StepInto()
         {
-            Command = TaskInterpreterCommand.Step;
+            lock (CommandLock) Command = TaskInterpreterCommand.Step;
         }
 
 	 
@@ -92,7 +95,7 @@ namespace AutoMate.Interpreter
             // which calls base.StartTask so the stopped state is processed there.
             base.StopTask();
             
-            Command = TaskInterpreterCommand.Stop;
+            lock (CommandLock) Command = TaskInterpreterCommand.Stop;
         }
 
 		/// <summary>
@@ -122,10 +125,14 @@ namespace AutoMate.Interpreter
             while (Command == TaskInterpreterCommand.None)
                 _TaskExecutionProcessorThread.Join(10);
 
-            TaskInterpreterCommand RetCommand = Command;
-            // Resets the slot so each command is consumed exactly once. A command written between
-            // the read and this reset is lost.
-            Command = TaskInterpreterCommand.None;
+            TaskInterpreterCommand RetCommand;
+            // Resets the slot so each command is consumed exactly once. The lock keeps a command
+            // from being written between the read and this reset.
+            lock (CommandLock)
+            {
+                RetCommand = Command;
+                Command = TaskInterpreterCommand.None;
+            }
 
             return RetCommand;
         }
@@ -321,7 +328,7 @@ namespace AutoMate.Interpreter
         {
             // Blocks the caller until the worker reports Initialized or Completed. If the worker
             // never reaches either state, this waits forever.
-            Command = TaskInterpreterCommand.Initialize;
+            lock (CommandLock) Command = TaskInterpreterCommand.Initialize;
 
             while (State != TaskInterpreterState.Initialized && State != TaskInterpreterState.Completed)
                 _TaskExecutionProcessorThread.Join(10);
@@ -370,11 +377,19 @@ namespace AutoMate.Interpreter
 
                     ActionToProcess = WrapperAction;
 
-                    Command = TaskInterpreterCommand.ProcessAction;
+                    lock (CommandLock) Command = TaskInterpreterCommand.ProcessAction;
                     // Busy-waits until the worker runs the action and clears the slot. This makes
-                    // the call synchronous, so ExpressionResult is set when it returns.
+                    // the call synchronous, so ExpressionResult is set when it returns. A command
+                    // that another thread wrote over this one is followed by this one again once
+                    // the slot is empty, and a worker that has ended fails the call.
                     while (ActionToProcess != null)
-                        _TaskExecutionProcessorThread.Join(10);
+                    {
+                        if (_TaskExecutionProcessorThread.Join(10) && ActionToProcess != null)
+                            throw new InvalidOperationException("The task execution thread has ended.");
+                        lock (CommandLock)
+                            if (Command == TaskInterpreterCommand.None && ActionToProcess != null)
+                                Command = TaskInterpreterCommand.ProcessAction;
+                    }
 
                 }
 

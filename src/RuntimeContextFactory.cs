@@ -26,8 +26,8 @@ namespace AutoMate.Interpreter
             // the password passed by the user
             if (task.AMLIsEncrypted)
             {
-                var reader = Tasks.Serializers.TaskSerializer.DefaultReader;
-                reader.DecryptAML(task, Password, _Pc);
+                using (var reader = Tasks.Serializers.TaskSerializer.DefaultReader)
+                    reader.DecryptAML(task, Password, _Pc);
             }
 
             // this sets up dictionaries and queues for the interpreter

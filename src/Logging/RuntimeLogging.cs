@@ -243,10 +243,6 @@ namespace AutoMate.Interpreter.Logging
                 csvLog.TrimSetting = CSVFileLoggingTarget.TrimType.FIXED;
                 csvLog.CacheMetric = CacheMetricType.Time;
 
-                // Setting EventsToLog to None turns off the filtered task-events text log from now
-                // on. Task events then reach only the additional log, the instance log and the
-                // database.
-                TaskEventsTextFileLoggingOptions.EventsToLog = LoggingEvents.None;
                 // The target directory is created up front, so a logfile path in a folder that
                 // does not exist yet still works. A path without a directory part throws here and
                 // is reported through the catch.
@@ -254,6 +250,11 @@ namespace AutoMate.Interpreter.Logging
 
                 AdditionalTaskEventsTextLog = new LoggingEngine(csvLog);
                 Engines.Add(AdditionalTaskEventsTextLog);
+
+                // Once the additional log is set up, setting EventsToLog to None turns off the
+                // filtered task-events text log from now on. Task events then reach only the
+                // additional log, the instance log and the database.
+                TaskEventsTextFileLoggingOptions.EventsToLog = LoggingEvents.None;
             }
             catch (Exception ex)
             {

@@ -583,7 +583,7 @@ namespace AutoMate.Interpreter.Runtime
             }
 
             //Kill the service
-            ServiceController svcController = new ServiceController("Automate2022");
+            using (ServiceController svcController = new ServiceController("Automate2022"))
             if (svcController != null)
             {
                 svcController.Stop();
@@ -802,15 +802,11 @@ namespace AutoMate.Interpreter.Runtime
                     var newDataRow = dataTable.NewRow();
                     var existingDataRow = dataTable.Rows[updateInfo.ReferenceFieldIndex - 1];
                     // The item array is cloned so the new row does not share the array instance
-                    // with the source row. The source row is then removed, so the net effect moves
-                    // the row from ReferenceFieldIndex to InsertFieldIndex.
+                    // with the source row, which stays where it is.
                     var itemArray = existingDataRow.ItemArray.Clone();
                     newDataRow.ItemArray = (object[])itemArray;
-                    // Removing the source row first shifts every later row up by one, so
-                    // InsertFieldIndex is applied to the shortened table. For example, with rows
-                    // A,B,C, reference 1 and insert 3: A is removed, leaving B,C, and InsertAt(A,
-                    // 2) gives B,C,A.
-                    dataTable.Rows.RemoveAt(updateInfo.ReferenceFieldIndex - 1);
+                    // The copy becomes row InsertFieldIndex. For example, with rows A,B,C,
+                    // reference 1 and insert 3, InsertAt(A, 2) gives A,B,A,C.
                     dataTable.Rows.InsertAt(newDataRow, updateInfo.InsertFieldIndex - 1);
                     break;
 

@@ -587,6 +587,7 @@ namespace AutoMate.Interpreter.Runtime
             if (function != null)
             {
                 bool didEnterBlock = false;
+                bool didEnterFunction = false;
                 try
                 {
                     ++AMLFunctionRecursionCounter;
@@ -605,6 +606,7 @@ namespace AutoMate.Interpreter.Runtime
                     if (arguments.Count >= function.RequiredParameterCount && arguments.Count <= function.Parameters.Count)
                     {
                         EnterFunctionExecutionBlock(function);
+                        didEnterFunction = true;
                         for (var i = 0; i < function.Parameters.Count; ++i)
                         {
                             var fparams = new VariableCatalogEntryParameters { IsFunctionParameter = true, };
@@ -689,6 +691,16 @@ namespace AutoMate.Interpreter.Runtime
                     if (didEnterBlock)
                     {
                         _Interpreter.UnregisterRuntimeContext();
+                    }
+                    // If binding an argument threw, the function block is left again, so the
+                    // caller goes on in its own block and scope.
+                    else if (didEnterFunction)
+                    {
+                        var itm = _BlockStack.Pop();
+                        _CurrentBlock = itm.Item1;
+                        _NextStepIndex = itm.Item2 + 1;
+                        FunctionBlockExited(function);
+                        _CurrentState = RuntimeContextState.Ready;
                     }
                     throw;
                 }
@@ -1784,7 +1796,7 @@ namespace AutoMate.Interpreter.Runtime
 		    }
 		    else
 		    {
-			    int currentStepNumber = _CurrentStep.StepIndex;
+			    int currentStepNumber = _CurrentStep?.StepIndex ?? -1;
 			    IStep nextStepQuery = theBlock.Steps[stepIndexInBlock];
 			    int destinationStepNumber = nextStepQuery.StepIndex;
 
@@ -2658,6 +2670,8 @@ namespace AutoMate.Interpreter.Runtime
                 {
                     if (_CurrentBlock is Function)
                         func = _CurrentBlock as Function;
+                    else
+                        func = null;
 
                     var itm = _BlockStack.Pop();
                     _CurrentBlock = itm.Item1;
@@ -3183,6 +3197,7 @@ namespace AutoMate.Interpreter.Runtime
                             workerThread.IsBackground = true;
                             workerThread.Start();
                             workerThread.Join();
+                            stepTimer.Dispose();
                         }
                         else
                         {

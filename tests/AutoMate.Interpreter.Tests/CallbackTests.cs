@@ -28,6 +28,12 @@ namespace AutoMate.Interpreter.Tests
             var interpreter = RunMain(Step("label") + string.Format(Mark, "a") + "<LABEL NAME=\"later\" />" + Step("step") + string.Format(Mark, "b") + string.Format(Mark, "c"));
             Assert.Equal(TaskResult.Success, interpreter.Result);
             Assert.Equal("c", interpreter.VariableValueByName("marks"));
+
+            Handle("call", (cb, aml, aborting) => { cb.EvaluateExpression("Mark()"); cb.GotoLabel("out"); });
+            var outOfBlock = Run(WriteTask("OutOfBlock", Main("<AMIF EXPRESSION=\"1 = 1\">" + Step("call") + string.Format(Mark, "a") + "<AMIF ACTIVITY=\"end\" /></AMIF><LABEL NAME=\"out\" />" + string.Format(Mark, "b")) +
+                "<FUNCTION NAME=\"Mark\">" + string.Format(Mark, "f") + "</FUNCTION>", "<VARIABLE NAME=\"marks\" VALUE=\"\" />"));
+            Assert.Equal(TaskResult.Success, outOfBlock.Result);
+            Assert.Equal("fb", outOfBlock.VariableValueByName("marks"));
         }
 
         [Fact]
@@ -45,6 +51,12 @@ namespace AutoMate.Interpreter.Tests
             Assert.Equal(42, error.ErrorStack.ErrorCode);
 
             Assert.Equal(TaskResult.Abort, RunMain(Step("stop", "TYPE=\"CompletedWithNoError\"") + after).Result);
+
+            var ended = new List<string>();
+            var inLoop = Run(WriteTask("InLoop", Main("<AMLOOP TOTALLOOPS=\"2\"><AMVARIABLE NAME=\"r\" VALUE=\"%Halt()%\" /><AMLOOP ACTIVITY=\"end\" /></AMLOOP>") +
+                "<FUNCTION NAME=\"Halt\">" + Step("stop", "TYPE=\"CompletedSuccessfully\"") + "</FUNCTION>"), null, i => i.OnTaskFunctionEnded += (s, e) => ended.Add(e.FunctionName));
+            Assert.Equal(TaskResult.Success, inLoop.Result);
+            Assert.Equal(new[] { "Halt", "Main" }, ended);
         }
 
         [Fact]

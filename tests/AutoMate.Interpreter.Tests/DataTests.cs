@@ -110,7 +110,7 @@ namespace AutoMate.Interpreter.Tests
                 }
             });
             Run(WriteTask("Update", Main("<AMTEST HANDLER=\"update\" />")));
-            Assert.Equal(new[] { "3,0", "F,E", "InvalidDatasetName", "IndexOutOfRange", "DuplicateColumnName", "UnknownColumnName" }, _Seen);
+            Assert.Equal(new[] { "2,0,4", "F,E", "InvalidDatasetName", "IndexOutOfRange", "DuplicateColumnName", "UnknownColumnName" }, _Seen);
         }
 
         [Fact]

@@ -107,6 +107,11 @@ namespace AutoMate.Interpreter.Tests
             var failing = Run(WriteTask("TooMany", Main("<AMVARIABLE NAME=\"r\" VALUE=\"%Add(1, 2, 3)%\" />") + AddFunction));
             Assert.Equal(TaskResult.Failure, failing.Result);
             Assert.Contains("Invalid number of parameters", failing.ErrorStack.ErrorText);
+
+            var wrongType = Run(WriteTask("WrongType", Main("<AMVARIABLE ACTIVITY=\"set\" NAME=\"log\" VALUE=\"%Rows(1)%\" AM_ONERROR=\"CONTINUE\" />" + SetStep("log", "%log%,after")) +
+                "<FUNCTION NAME=\"Rows\"><PARAMETER NAME=\"ds\" TYPE=\"Dataset\" />" + SetStep("log", "%log%,inside") + "</FUNCTION>", "<VARIABLE NAME=\"log\" VALUE=\"\" />"));
+            Assert.Equal(TaskResult.Success, wrongType.Result);
+            Assert.Equal(",after", wrongType.VariableValueByName("log"));
         }
 
         [Fact]

@@ -72,6 +72,15 @@ namespace AutoMate.Interpreter.Tests
                 Assert.Contains(File.ReadAllLines(log), l => l.Contains("TaskStart"));
                 Assert.Contains(File.ReadAllLines(log), l => l.Contains("TaskSuccess"));
             }
+
+            int before = Lines("task.txt").Length;
+            var bare = new AutoMateInterpreterThreaded(null, false) { License = CoreKey };
+            Shutdowns.Add(bare);
+            bare.InitializeWithFile(path);
+            bare.AddTaskEventLogFile("bare.txt");
+            bare.StartTask();
+            WaitForDone(bare);
+            Assert.Contains(Lines("task.txt").Skip(before), l => l.Contains("TaskStart"));
         }
 
         [Fact]

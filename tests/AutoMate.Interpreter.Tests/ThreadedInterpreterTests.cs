@@ -130,6 +130,9 @@ namespace AutoMate.Interpreter.Tests
             Assert.True(waiter.Join(5000));
             Assert.NotNull(thrown);
             Assert.Same(interpreter.ProcessorException, thrown);
+
+            var call = System.Threading.Tasks.Task.Run(() => interpreter.EvaluateExpression("1"));
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => call.Wait(500)).InnerException);
         }
 
         [Fact]
